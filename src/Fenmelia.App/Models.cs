@@ -1,0 +1,5 @@
+using Fenmelia.Core;
+
+namespace Fenmelia.App;
+
+public enum PageKind { Dashboard, Rename, Settings }
