@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Layout;
+using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 using Fenmelia.Core;
 

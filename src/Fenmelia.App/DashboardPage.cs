@@ -42,7 +42,7 @@ public sealed class DashboardPage : Page
             Ui.Text((S.Settings.ProfileTribes.Count > 0
                     ? "Tribe " + string.Join(" · ", S.Settings.ProfileTribes) + " · "
                     : "") + "Susun bukti kerja. Catat ke Log Excel.",
-                14, color: Ui.Secondary)), 0));
+                14, brush: Ui.Secondary)), 0));
         greeting.Children.Add(Ui.At(PeriodControls.Build(Main), 1));
         stack.Children.Add(greeting);
 
@@ -269,7 +269,7 @@ public sealed class DashboardPage : Page
         content.Children.Add(heading);
         content.Children.Add(footer);
 
-        return Ui.Card(content, padding: 24, margin: 14);
+        return Ui.Card(content, padding: 24, radius: 14);
     }
 
     private Control StatsRow(System.Collections.Generic.List<ActivityRecord> recs)
@@ -306,7 +306,7 @@ public sealed class DashboardPage : Page
                         $"{c.Collected}/{c.Total} screenshot terkumpul di aplikasi"),
                     Bar("Tercatat di log", c.Logged, c.Total, Ui.Success,
                         $"{c.Logged}/{c.Total} tercatat di Log Excel")),
-                padding: 16, margin: 14);
+                padding: 16, radius: 14);
             // Stat tiles are one grid row tall, so this card must match them or the
             // row HEIGHTS to its content and the stats shrink to a sliver.
             progress.Height = StatHeight;
@@ -321,7 +321,7 @@ public sealed class DashboardPage : Page
     {
         var header = new DockPanel();
         var label = Ui.Column(6,
-            Ui.Text(glyph, 18, color: Ui.AccentBrush),
+            Ui.Text(glyph, 18, brush: Ui.AccentBrush),
             Ui.Text(title, 14, FontWeight.SemiBold, wrap: true));
         var values = Ui.Column(2,
             Ui.Text(value, 32, FontWeight.Bold, tint == null ? null : Ui.Brush(tint.Value, 1)),
@@ -331,7 +331,7 @@ public sealed class DashboardPage : Page
         header.Children.Add(label);
         header.Children.Add(values);
         header.Children.Add(new Control()); // fills the leftover height
-        var card = Ui.Card(header, padding: 16, margin: 14);
+        var card = Ui.Card(header, padding: 16, radius: 14);
         card.Height = StatHeight;
         return card;
     }
@@ -355,7 +355,7 @@ public sealed class DashboardPage : Page
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };
         ToolTip.SetTip(bar, detail);
-        return Ui.Column(4, row, bar, Ui.Text(detail, 11.5, color: Ui.Secondary));
+        return Ui.Column(4, row, bar, Ui.Text(detail, 11.5, brush: Ui.Secondary));
     }
 
     private Control CalendarCard()
@@ -378,7 +378,7 @@ public sealed class DashboardPage : Page
         header.Children.Add(Ui.At(Ui.Column(2,
             Ui.Text("Kalender aktivitas", 24, FontWeight.Bold),
             Ui.Text($"{period.Title} · Target {target} screenshot per hari kerja",
-                13.5, color: Ui.Secondary)), 1));
+                13.5, brush: Ui.Secondary)), 1));
         if (dayFilter is not null)
         {
             var clear = Ui.Button("⟲  Tampilkan Semua", () =>
@@ -409,7 +409,7 @@ public sealed class DashboardPage : Page
             Ui.Column(16, header,
                 Ui.Column(6, weekdays, days),
                 Ui.Caption("Merah: kosong · Oranye: kurang · Hijau: terpenuhi · Abu-abu: akhir pekan / belum tiba. Klik tanggal untuk menyaring bukti.", true)),
-            padding: 24, margin: 14);
+            padding: 24, radius: 14);
     }
 
     private Control DayCell(DateTime day, int target)
@@ -469,13 +469,13 @@ public sealed class DashboardPage : Page
 
         var details = Ui.Column(6,
             Ui.Text(r.ActivityDate is DateTime d ? Fenmelia.Core.Formats.LongDate(d) : "Tanggal belum dikenali",
-                13, color: r.DateNeedsConfirmation ? Ui.WarningBrush : Ui.Secondary),
+                13, brush: r.DateNeedsConfirmation ? Ui.WarningBrush : Ui.Secondary),
             Ui.Text(r.DisplayTitle, 17, FontWeight.SemiBold),
             Ui.Caption(r.CurrentFilename));
         if (S.LogBlocker(r) is { } blocker
             && r.RenameStatus == RenameStatus.Renamed
             && blocker.StartsWith("Nama aktivitas sama"))
-            details.Children.Add(Ui.Text("⚠  " + blocker, 12.5, wrap: true, color: Ui.WarningBrush));
+            details.Children.Add(Ui.Text("⚠  " + blocker, 12.5, wrap: true, brush: Ui.WarningBrush));
 
         // A renamed duplicate is locked just like a duplicate original, so it
         // needs the same escape hatch.

@@ -39,7 +39,7 @@ public static class Dialogs
         if (cancel is not null)
             actions.Children.Add(Ui.Button(cancel, () => window.Close(), Ui.ButtonKind.Normal, null, true));
         var okButton = Ui.Button(ok, () => { result = true; window.Close(); },
-            destructive ? Ui.ButtonKind.Destructive : Ui.ButtonKind.Primary, null, true);
+            destructive ? Ui.ButtonKind.Danger : Ui.ButtonKind.Primary, null, true);
         okButton.IsDefault = true;
         actions.Children.Add(okButton);
 

@@ -50,7 +50,7 @@ public static class GoogleUi
         }
         else
         {
-            col.Children.Add(Ui.Text($"Folder & Google Sheet {period.Title} belum dipilih.", 13.5, color: Ui.WarningBrush, wrap: true));
+            col.Children.Add(Ui.Text($"Folder & Google Sheet {period.Title} belum dipilih.", 13.5, brush: Ui.WarningBrush, wrap: true));
         }
 
         var buttons = Ui.Row(10,
@@ -83,7 +83,7 @@ public static class GoogleUi
         {
             stack.Children.Add(Ui.Text(
                 $"✔  Tersambung · {s.Catalog.Tasks.Count} task · {s.Catalog.SheetName} · diperbarui otomatis",
-                13.5, color: Ui.SuccessText, wrap: true));
+                13.5, brush: Ui.SuccessText, wrap: true));
         }
         else
         {
@@ -135,7 +135,7 @@ public static class GoogleUi
         {
             var status = Ui.SpacedGrid("*,Auto", 10);
             status.Children.Add(Ui.At(Ui.Text("✔  " + (s.Google.Email ?? "Tersambung"), 14, FontWeight.Medium,
-                color: Ui.SuccessText, wrap: false), 0));
+                brush: Ui.SuccessText, wrap: false), 0));
             status.Children.Add(Ui.At(Ui.Button("Keluar", async () =>
             {
                 await s.SignOutGoogleAsync();
@@ -194,7 +194,7 @@ public static class GoogleUi
 
         var grid = Ui.SpacedGrid("Auto,*,Auto", 18);
         grid.Children.Add(Ui.At(Ui.Text(signedIn ? "⚠" : "☁", 28,
-            color: signedIn ? Ui.WarningBrush : Ui.AccentBrush, wrap: false), 0));
+            brush: signedIn ? Ui.WarningBrush : Ui.AccentBrush, wrap: false), 0));
         grid.Children.Add(Ui.At(Ui.Column(4, Ui.Text(title, 18, FontWeight.SemiBold), Ui.Caption(body, true)), 1));
         action.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(Ui.At(action, 2));
@@ -236,14 +236,14 @@ public static class GoogleUi
         }
         else
         {
-            signedIn = Ui.Text("✔  Tersambung: " + s.Google.Email, 16, FontWeight.SemiBold, color: Ui.SuccessText, wrap: false);
+            signedIn = Ui.Text("✔  Tersambung: " + s.Google.Email, 16, FontWeight.SemiBold, brush: Ui.SuccessText, wrap: false);
         }
 
         return Ui.Column(16,
             Ui.Title("Masuk dengan Google."),
             Ui.Text("Laporan resmi FENMELIA ada di Google Drive dan Google Sheet. Dengan masuk memakai akun Google kantor, " +
                     "aplikasi bisa mengirim screenshot dan catatan Anda langsung ke sana — tanpa aplikasi tambahan.",
-                16, color: Ui.Secondary, wrap: true),
+                16, brush: Ui.Secondary, wrap: true),
             Ui.Card(Ui.Column(10,
                 Ui.Text("Cara kerjanya", 15, FontWeight.SemiBold),
                 DriveSetup.Step(1, "Masuk sekali dengan akun teknologi.belajar.id Anda."),
@@ -264,12 +264,12 @@ public static class GoogleUi
         if (!s.Google.IsSignedIn)
         {
             stack.Children.Add(Ui.Text("Masuk dengan Google dulu (langkah sebelumnya), atau lewati langkah ini.",
-                16, color: Ui.WarningBrush, wrap: true));
+                16, brush: Ui.WarningBrush, wrap: true));
             return stack;
         }
 
         stack.Children.Add(Ui.Text("Klik tombol di bawah. Jendela pemilih Google terbuka di browser:",
-            16, color: Ui.Secondary, wrap: true));
+            16, brush: Ui.Secondary, wrap: true));
         stack.Children.Add(Ui.Card(Ui.Column(10,
             DriveSetup.Step(1, $"Pilih folder dengan nama Anda (bulan {FenmeliaDrive.MonthFolderName(p)} › platform › nama Anda), lalu klik Select."),
             DriveSetup.Step(2, "Pilih Google Sheet “Log Aktivitas Harian Individu …” di folder itu, lalu klik Select."),

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Fenmelia.Core;
@@ -155,15 +157,15 @@ public sealed class MainWindow : Window
         {
             bool selected = Current == item.Kind;
             int pending = item.Kind == PageKind.Rename
-                ? Service.PeriodRecords.Count(r => r.RenameStatus == RenameStatus.Pending) : 0;
+                ? Service.PeriodRecords.Count(r => r.RenameStatus == RenameStatus.NeedsRename) : 0;
             var inner = new Grid { ColumnDefinitions = new ColumnDefinitions("28,*,Auto") };
             inner.Children.Add(Ui.At(Ui.Text(item.Glyph, 15,
-                foreground: selected ? Brushes.White : Ui.AccentBrush), 0));
+                brush: selected ? Brushes.White : Ui.AccentBrush), 0));
             inner.Children.Add(Ui.At(Ui.Text(item.Name, 15, FontWeight.Medium,
                 selected ? Brushes.White : Ui.Primary), 1));
             if (pending > 0)
                 inner.Children.Add(Ui.At(Ui.Text(pending.ToString(), 13,
-                    foreground: selected ? Brushes.White : Ui.Secondary), 2));
+                    brush: selected ? Brushes.White : Ui.Secondary), 2));
             var button = new Button
             {
                 Content = inner,
@@ -280,7 +282,7 @@ public sealed class MainWindow : Window
             var content = Ui.Column(10,
                 Ui.Text("⤓", 44, FontWeight.Bold, Ui.AccentBrush),
                 Ui.Text("Lepaskan untuk menambahkan screenshot", 22, FontWeight.SemiBold, Ui.AccentBrush),
-                Ui.Text("PNG · JPG · HEIC — tanggal dibaca otomatis, file asli tetap utuh", 13.5, foreground: Ui.Secondary));
+                Ui.Text("PNG · JPG · HEIC — tanggal dibaca otomatis, file asli tetap utuh", 13.5, brush: Ui.Secondary));
             foreach (Avalonia.Controls.Control child in content.Children)
                 child.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
             content.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;

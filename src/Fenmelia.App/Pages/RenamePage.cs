@@ -19,10 +19,10 @@ public sealed class RenamePage : Page
         var records = S.PeriodRecords.ToList();
         var focus = Main.RenameFocus;
         if (focus is { } id &&
-            records.Any(r => r.Id == id && r.RenameStatus == RenameStatus.Done))
+            records.Any(r => r.Id == id && r.RenameStatus == RenameStatus.Renamed))
             onlyPending = false;
         var shown = onlyPending
-            ? records.Where(r => r.RenameStatus == RenameStatus.Pending ||
+            ? records.Where(r => r.RenameStatus == RenameStatus.NeedsRename ||
                                  r.DateNeedsConfirmation || S.Drafts.ContainsKey(r.Id)).ToList()
             : records;
 
@@ -50,7 +50,7 @@ public sealed class RenamePage : Page
             Render();
         };
         list.Children.Add(Ui.Row(16, toggle,
-            Ui.Caption($"{records.Count(r => r.RenameStatus == RenameStatus.Pending)} dari " +
+            Ui.Caption($"{records.Count(r => r.RenameStatus == RenameStatus.NeedsRename)} dari " +
                        $"{records.Count} screenshot belum sesuai format", false)));
 
         if (shown.Count == 0)

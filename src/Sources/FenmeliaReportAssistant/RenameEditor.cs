@@ -24,17 +24,17 @@ public sealed class RenameEditor : Border
         this.main = main; this.r = r;
         typingSuggestions = Ui.Column(2);
         planned = Ui.Caption("");
-        error = Ui.Text("", 13, role: Ui.WarningBrush, wrap: true);
+        error = Ui.Text("", 13, brush: Ui.WarningBrush, wrap: true);
         Padding = new Thickness(16); CornerRadius = new CornerRadius(14); Background = r.IsLocallyLogged ? Ui.LoggedFill : Ui.CardFill; BorderBrush = Ui.CardBorder; BorderThickness = new Thickness(1);
         var draft = S.Draft(r);
         name.Text = draft.Title;
         apply = Ui.Button("Terapkan Rename", () => Apply(), Ui.ButtonKind.Primary);
-        var grid = Ui.SpacedGrid("300,*");
+        var grid = Ui.SpacedGrid("300,*", 20);
         grid.Children.Add(Ui.At(Ui.Column(10, Ui.Thumbnail(r.CurrentFilePath, r.ContentHash, 300, 176), DatePicker(draft)), 0));
         var body = Ui.Column(10);
         var file = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         file.Children.Add(Ui.At(Ui.Text(r.CurrentFilename, 15, FontWeight.SemiBold), 0));
-        file.Children.Add(Ui.At(Ui.Pill(r.RenameStatus == RenameStatus.Matched ? "Sesuai format" : "Perlu rename", r.RenameStatus == RenameStatus.Matched ? Ui.Success : Ui.Warning), 1));
+        file.Children.Add(Ui.At(Ui.Pill(r.RenameStatus == RenameStatus.Renamed ? "Sesuai format" : "Perlu rename", r.RenameStatus == RenameStatus.Renamed ? Ui.Success : Ui.Warning), 1));
         body.Children.Add(file);
 
         var recs = S.Recommendations(r);
@@ -70,14 +70,14 @@ public sealed class RenameEditor : Border
             S.SetDraft(r, date: pickedDate.Date.AddHours(12)); UpdatePlanned();
         };
         var p = Ui.Column(4, picker);
-        if (draft.Date is null) p.Children.Add(Ui.Text("Tanggal belum dikenali", 13, role: Ui.WarningBrush));
-        else if (r.DateNeedsConfirmation) p.Children.Add(Ui.Text("Periksa tanggal, lalu terapkan rename untuk mengonfirmasi.", 12.5, role: Ui.WarningBrush, wrap: true));
+        if (draft.Date is null) p.Children.Add(Ui.Text("Tanggal belum dikenali", 13, brush: Ui.WarningBrush));
+        else if (r.DateNeedsConfirmation) p.Children.Add(Ui.Text("Periksa tanggal, lalu terapkan rename untuk mengonfirmasi.", 12.5, brush: Ui.WarningBrush, wrap: true));
         return p;
     }
 
     private Control Chip(ActivityRecommendation c)
     {
-        var content = Ui.Text((c.Source == RecommendationSource.Previous ? "↺ " : c.Source == RecommendationSource.MeetingTitle ? "▣ " : "✦ ") + c.Title, 13, role: null, wrap: true);
+        var content = Ui.Text((c.Source == RecommendationSource.Previous ? "↺ " : c.Source == RecommendationSource.MeetingTitle ? "▣ " : "✦ ") + c.Title, 13, brush: null, wrap: true);
         var b = new Button { Content = content, Padding = new Thickness(12, 6), Margin = new Thickness(0, 0, 8, 8), CornerRadius = new CornerRadius(999), MaxWidth = 520, Background = Ui.Brush(Ui.Accent, c.LowConfidence ? .06 : .14), BorderBrush = Ui.Brush(Ui.Accent, .35), BorderThickness = new Thickness(1) };
         ToolTip.SetTip(b, c.Source == RecommendationSource.Previous ? "Nama yang pernah Anda pakai" : c.Source == RecommendationSource.MeetingTitle ? "Judul rapat yang terlihat di screenshot" : c.LowConfidence ? "Saran kamus (kecocokan rendah)" : "Saran kamus");
         b.Click += (_, _) => { S.SetDraft(r, chosen: c); name.Text = c.Title; UpdatePlanned(); };
@@ -90,7 +90,7 @@ public sealed class RenameEditor : Border
         if (!name.IsFocused) return;
         foreach (var c in S.NameSuggestions(r, name.Text ?? "", 5))
         {
-            var b = new Button { Content = Ui.Text(c.Title, 13.5, role: null, wrap: true), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(12, 6), CornerRadius = new CornerRadius(8), Background = Ui.FieldFill, BorderThickness = new Thickness(0) };
+            var b = new Button { Content = Ui.Text(c.Title, 13.5, brush: null, wrap: true), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Padding = new Thickness(12, 6), CornerRadius = new CornerRadius(8), Background = Ui.FieldFill, BorderThickness = new Thickness(0) };
             b.Click += (_, _) => { S.SetDraft(r, chosen: c); name.Text = c.Title; typingSuggestions.Children.Clear(); UpdatePlanned(); };
             typingSuggestions.Children.Add(b);
         }
