@@ -36,8 +36,10 @@ namespace Windows.Media.Ocr
         {
             try
             {
-                var (ok, output) = Run("--list-langs").GetAwaiter().GetResult();
-                return ok ? output.Split('\n').Skip(1).Select(l => l.Trim()).ToHashSet() : null;
+                using var process = Process.Start(new ProcessStartInfo("tesseract", "--list-langs") { RedirectStandardOutput = true })!;
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode == 0 ? output.Split('\n').Skip(1).Select(l => l.Trim()).ToHashSet() : null;
             }
             catch (System.ComponentModel.Win32Exception) { return null; }
         }

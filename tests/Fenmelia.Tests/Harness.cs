@@ -89,6 +89,8 @@ public sealed class Harness : IDisposable
     /// <summary>Starts the app as App does: the service over the data folder, the main window.</summary>
     public Harness Start()
     {
+        // Test code continues on the dispatcher, as the app's handlers do.
+        SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext());
         W?.Close();
         S = new AppService(new DataStore(Data), new WindowsOcr());
         W = new MainWindow(S) { Height = 2600 };
