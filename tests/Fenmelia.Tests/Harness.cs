@@ -149,7 +149,7 @@ public sealed class Harness : IDisposable
     public static IEnumerable<T> Find<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
     public IEnumerable<T> Find<T>() => Find<T>(W);
 
-    private static string Label(Button b) => b.Content as string ?? string.Join(" ", Find<TextBlock>(b).Select(t => t.Text));
+    public static string Label(Button b) => b.Content as string ?? string.Join(" ", Find<TextBlock>(b).Select(t => t.Text));
 
     /// <summary>Every text shown under the root: text blocks, button labels, boxes.</summary>
     public string Text(ILogical? root = null) => string.Join("\n",
