@@ -196,3 +196,34 @@ public sealed class Harness : IDisposable
         Pump();
     }
 }
+
+/// <summary>The Google stand-in (stubs/GoogleStandIn) in this process, FENMELIA_GOOGLE_URL pointing at it.</summary>
+public sealed class StandIn : IAsyncDisposable
+{
+    private static readonly HttpClient Http = new();
+    public readonly Microsoft.AspNetCore.Builder.WebApplication App;
+    public string Url => App.Urls.First();
+
+    private StandIn(Microsoft.AspNetCore.Builder.WebApplication app) => App = app;
+
+    public static async Task<StandIn> Start(string drive, params string[] args)
+    {
+        var standIn = new StandIn(GoogleStandIn.Build(["--urls", "http://127.0.0.1:0", "--drive", drive, .. args]));
+        await standIn.App.StartAsync();
+        Environment.SetEnvironmentVariable("FENMELIA_GOOGLE_URL", standIn.Url);
+        return standIn;
+    }
+
+    /// <summary>Writes rows into a Sheet through the values update call.</summary>
+    public async Task Seed(string sheetId, string range, params string[][] rows) =>
+        (await Http.PutAsync($"{Url}/v4/spreadsheets/{sheetId}/values/{Uri.EscapeDataString(range)}",
+            new StringContent(System.Text.Json.JsonSerializer.Serialize(new { values = rows })))).EnsureSuccessStatusCode();
+
+    public async Task<List<string[]>> Rows(string sheetId, string range)
+    {
+        var json = System.Text.Json.Nodes.JsonNode.Parse(await Http.GetStringAsync($"{Url}/v4/spreadsheets/{sheetId}/values/{Uri.EscapeDataString(range)}"))!;
+        return json["values"]!.AsArray().Select(r => r!.AsArray().Select(c => c!.ToString()).ToArray()).ToList();
+    }
+
+    public async ValueTask DisposeAsync() => await App.DisposeAsync();
+}
