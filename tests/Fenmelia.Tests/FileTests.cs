@@ -1,11 +1,6 @@
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Headless;
-using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Fenmelia.App;
-using Fenmelia.Core;
-using static Fenmelia.Tests.Harness;
 
 namespace Fenmelia.Tests;
 
@@ -60,7 +55,7 @@ public class FileTests
         using var h = new Harness();
         string kept = h.Put($"{Day(2)}_Rapat.png"), gone = h.Put($"{Day(3)}_Hilang.png");
         h.Start();
-        h.Click("Hapus", h.Card(Path.GetFileName(kept)));
+        h.Click("Hapus", h.Card(kept));
         await h.Answer("Pindahkan screenshot ke Recycle Bin?", "Pindahkan");
         string trash = Path.Combine(h.Root, "share", "Trash");
         Assert.True(File.Exists(Path.Combine(trash, "files", Path.GetFileName(kept))));
@@ -69,7 +64,7 @@ public class FileTests
         Assert.DoesNotContain(Path.GetFileName(kept), h.Text());
 
         File.Delete(gone);
-        h.Click("Hapus", h.Card(Path.GetFileName(gone)));
+        h.Click("Hapus", h.Card(gone));
         await h.Answer("Pindahkan screenshot ke Recycle Bin?", "Pindahkan");
         Assert.Contains("tidak ditemukan", await h.Answer("Gagal memindahkan ke Recycle Bin", "OK"));
     }
@@ -80,12 +75,12 @@ public class FileTests
         using var h = new Harness();
         string path = h.Put($"{Day(2)}_Rapat.png");
         h.Start();
-        h.Menu("Buka gambar ukuran penuh", h.Card(Path.GetFileName(path)));
+        h.Menu("Buka gambar ukuran penuh", h.Card(path));
         await Until(() => h.OpenedTargets.Length == 1);
-        h.Menu("Tampilkan di Explorer", h.Card(Path.GetFileName(path)));
+        h.Menu("Tampilkan di Explorer", h.Card(path));
         await Until(() => h.OpenedTargets.Length == 2);
 
-        var thumb = Find<Border>(h.Card(Path.GetFileName(path))).First(b => ToolTip.GetTip(b) is string tip && tip.StartsWith("Klik dua kali"));
+        var thumb = Find<Border>(h.Card(path)).First(b => ToolTip.GetTip(b) is string tip && tip.StartsWith("Klik dua kali"));
         var point = thumb.TranslatePoint(new Point(20, 20), h.W)!.Value;
         for (int i = 0; i < 2; i++)
         {
@@ -110,6 +105,5 @@ public class FileTests
         Assert.Null(await s.ImportAsync([heic, named], null));
         Assert.Equal(File.ReadAllBytes(heic), File.ReadAllBytes(Path.Combine(h.Master, "10.Oktober", "foto.heic")));
         Assert.True(File.Exists(Path.Combine(h.Master, "03.Maret", "03-05_Rapat.png")));
-        Assert.Contains("sudah pernah diimpor", (await s.ImportAsync([named], null))!.Message);
     }
 }

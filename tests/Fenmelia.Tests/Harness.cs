@@ -49,7 +49,7 @@ public class Fake : DispatchProxy
     }
 }
 
-/// <summary>The folder and file pickers: each returns the next paths a test queued.</summary>
+/// <summary>The folder picker: returns the next paths a test queued.</summary>
 public sealed class Pickers : IStorageProviderFactory
 {
     public static readonly Queue<string[]> Next = new();
@@ -60,7 +60,6 @@ public sealed class Pickers : IStorageProviderFactory
     public IStorageProvider CreateProvider(TopLevel topLevel) => Fake.Make<IStorageProvider>(name => name switch
     {
         "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>(Next.Dequeue().Select(Item<IStorageFolder>).ToList()),
-        "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(Next.Dequeue().Select(Item<IStorageFile>).ToList()),
         _ => true,
     });
 }
@@ -101,6 +100,7 @@ public sealed class Harness : IDisposable
 
     public string Folder => Path.Combine(Master, MonthFolders.FolderName(DateTime.Now.Month));
     public static string Day(int day) => $"{DateTime.Now.Month:D2}-{day:D2}";
+    public static DateTime Date(int day) => DateTime.Today.AddDays(day - DateTime.Today.Day);
 
     /// <summary>A screenshot in the month folder showing the lines of text (dark on light; noise makes it big).</summary>
     public string Put(string name, string text = "Laporan", string? folder = null, bool noisy = false)
@@ -168,6 +168,9 @@ public sealed class Harness : IDisposable
 
     public void Click(string label, ILogical? root = null) => Click(Button(label, root));
 
+    /// <summary>Opens a page from the sidebar.</summary>
+    public void Nav(string page) => Click(Find<Button>().First(b => Label(b).Contains(page)));
+
     public void Menu(string item, ILogical? card = null)
     {
         var menu = (MenuFlyout)Button("⋯", card).Flyout!;
@@ -186,7 +189,7 @@ public sealed class Harness : IDisposable
     }
 
     /// <summary>The dashboard card of the screenshot with this file name.</summary>
-    public Border Card(string filename) => Find<Border>().Last(b => b.Child is Grid && Find<TextBlock>(b).Any(t => t.Text == filename));
+    public Border Card(string file) => Find<Border>().Last(b => b.Child is Grid && Find<TextBlock>(b).Any(t => t.Text == Path.GetFileName(file)));
 
     public string[] OpenedTargets => File.Exists(Opened) ? File.ReadAllLines(Opened) : [];
 
@@ -206,9 +209,9 @@ public sealed class StandIn : IAsyncDisposable
 
     private StandIn(Microsoft.AspNetCore.Builder.WebApplication app) => App = app;
 
-    public static async Task<StandIn> Start(string drive, params string[] args)
+    public static async Task<StandIn> Start(string drive, int port = 0, params string[] args)
     {
-        var standIn = new StandIn(GoogleStandIn.Build(["--urls", "http://127.0.0.1:0", "--drive", drive, .. args]));
+        var standIn = new StandIn(GoogleStandIn.Build(["--urls", $"http://127.0.0.1:{port}", "--drive", drive, .. args]));
         await standIn.App.StartAsync();
         Environment.SetEnvironmentVariable("FENMELIA_GOOGLE_URL", standIn.Url);
         return standIn;

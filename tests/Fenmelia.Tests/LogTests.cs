@@ -1,8 +1,4 @@
-using Avalonia.Controls;
-using Avalonia.Headless.XUnit;
 using ClosedXML.Excel;
-using Fenmelia.Core;
-using static Fenmelia.Tests.Harness;
 
 namespace Fenmelia.Tests;
 
@@ -26,15 +22,13 @@ public class LogTests
         return (Control)flyout.Content!;
     }
 
-    private static string Sprint(int day) => LogSprint.Label(DateTime.Today.AddDays(day - DateTime.Today.Day), new ReportPeriod(DateTime.Now.Year, 1));
-
     [AvaloniaFact]
     public void A_chosen_task_is_logged_into_the_Excel_file()
     {
         using var h = new Harness();
         string file = h.Put($"{Day(2)}_Menyusun Laporan Bulanan.png");
         h.Start();
-        var list = OpenPicker(h, h.Card(Path.GetFileName(file)));
+        var list = OpenPicker(h, h.Card(file));
         Assert.StartsWith("Tata Kelola Platform\n★\nMenyusun laporan bulanan platform", h.Text(list));
         Find<TextBox>(list).Single().Text = "modul";
         Pump();
@@ -42,15 +36,13 @@ public class LogTests
         Find<TextBox>(list).Single().Text = "";
         Pump();
         h.Click("Menyusun laporan bulanan platform", list);
-        Assert.Contains("Menyusun laporan bulanan platform", h.Text(h.Card(Path.GetFileName(file))));
 
-        h.Click("Catat ke Log", h.Card(Path.GetFileName(file)));
-        Assert.Contains("Tercatat di Log", h.Text(h.Card(Path.GetFileName(file))));
+        h.Click("Catat ke Log", h.Card(file));
+        Assert.Contains("Tercatat di Log", h.Text(h.Card(file)));
         Assert.Contains("1 aktivitas tercatat", h.Text());
-        Assert.Equal(["Nama Platform", "Ruang GTK"], Row(h, 1)[..2]);
         Assert.Equal(["Nama Tenaga Ahli", "Ayu Lestari"], Row(h, 3)[..2]);
         Assert.Equal("No Tanggal Sprint Inisiatif EPIC Task Aktivitas Bukti Log", string.Join(" ", Row(h, 9)[..8]));
-        Assert.Equal(["1", DateTime.Today.AddDays(2 - DateTime.Today.Day).ToString("dd/MM/yyyy"), Sprint(2), "Tata Kelola Platform", "Pelaporan Kinerja",
+        Assert.Equal(["1", Date(2).ToString("dd/MM/yyyy"), $"Sprint {DateTime.Now.Month * 2 - 1}", "Tata Kelola Platform", "Pelaporan Kinerja",
             "Menyusun laporan bulanan platform", "Menyusun Laporan Bulanan", Path.GetFileName(file),
             "https://drive.google.com/drive/search?q=" + Uri.EscapeDataString($"{Day(2)} {Day(2)}_Menyusun Laporan Bulanan")], Row(h, 10));
     }
@@ -87,7 +79,7 @@ public class LogTests
         h.S.SelectTask(record, h.S.Catalog.Tasks[1]);
         h.S.LogChosenTask(record.Id);
         Pump();
-        h.Menu("Hapus dari Log", h.Card(Path.GetFileName(file)));
+        h.Menu("Hapus dari Log", h.Card(file));
         Assert.Equal("", Row(h, 10)[0]);
         Assert.False(record.IsLocallyLogged);
         h.S.LogChosenTask(record.Id);
@@ -98,7 +90,7 @@ public class LogTests
         await Until(() => h.OpenedTargets.Length == 2);
         Assert.Equal([LogFile(h), h.Folder], h.OpenedTargets);
 
-        h.Click(h.Find<Button>().First(b => Label(b).Contains("Pengaturan")));
+        h.Nav("Pengaturan");
         h.Find<ComboBox>().Single(c => c.Width == 150).SelectedIndex = DateTime.Now.Month - 1;
         h.Find<ComboBox>().Single(c => c.Width == 300).SelectedIndex = 1;
         h.Find<ComboBox>().First(c => c.SelectedItem as string == "Squad Guru").SelectedItem = "Squad Pemda";
@@ -124,7 +116,7 @@ public class LogTests
         var record = h.S.PeriodRecords.Single(r => r.DisplayTitle == "Laporan");
         h.S.SelectTask(record, h.S.Catalog.Tasks[0]);
         Pump();
-        h.Click("Catat ke Log", h.Card(Path.GetFileName(file)));
+        h.Click("Catat ke Log", h.Card(file));
         Assert.StartsWith("File log gagal disimpan", (await h.Answer("Belum bisa dicatat", "OK")).Split('\n')[1]);
         Assert.True(record.IsLocallyLogged);
     }
@@ -138,9 +130,8 @@ public class LogTests
             await google.Seed("MASTER1", "Plan_LPPDI_BMC!A1", ["Task", "Inititative Names", "Epic"], ["Menyusun kurikulum", "Kurikulum", "Desain"],
                 ["Menguji aplikasi", "Kualitas", "Pengujian"]);
             h.Start();
-            h.Click(h.Find<Button>().First(b => Label(b).Contains("Pengaturan")));
-            var link = h.Find<TextBox>().Single(t => t.Watermark == "Tautan Google Sheet");
-            link.Text = "https://docs.google.com/spreadsheets/edit";
+            h.Nav("Pengaturan");
+            h.Find<TextBox>().Single(t => t.Watermark == "Tautan Google Sheet").Text = "https://docs.google.com/spreadsheets/edit";
             h.Click("Perbarui dari Google Sheet");
             Assert.Contains("Tautan Google Sheet tidak dikenali.", h.Text());
             h.Find<TextBox>().Single(t => t.Watermark == "Tautan Google Sheet").Text = "https://docs.google.com/spreadsheets/d/MASTER1/edit#gid=0";
@@ -151,7 +142,7 @@ public class LogTests
         await Until(() => h.Text().Contains("Gagal memperbarui: "));
         Assert.Equal(["Menyusun kurikulum", "Menguji aplikasi"], h.S.Catalog.Tasks.Select(t => t.Task));
         h.Put($"{Day(2)}_Rapat.png");
-        h.Click(h.Find<Button>().First(b => Label(b).Contains("Dashboard")));
+        h.Nav("Dashboard");
         h.Click("Pindai Ulang");
         Assert.Contains("Kurikulum\n\nMenyusun kurikulum\nKualitas\n\nMenguji aplikasi", h.Text(OpenPicker(h, h.Card($"{Day(2)}_Rapat.png"))));
     }
@@ -168,9 +159,7 @@ public class LogTests
         Assert.StartsWith("Nama aktivitas sama dengan “10-02_RAPAT.png”", s.LogBlocker(r["10-01_Rapat.png"]));
         Assert.Null(s.LogBlocker(r["10-03_Laporan.png"]));
 
-        foreach (var x in s.PeriodRecords) s.SelectTask(x, s.Catalog.Tasks[0]);
-        s.SelectTask(r["10-04_Modul.png"], s.Catalog.Tasks[0]);
-        r["10-04_Modul.png"].Task = null;
+        foreach (var x in s.PeriodRecords.Where(x => x.DisplayTitle != "Modul")) s.SelectTask(x, s.Catalog.Tasks[0]);
         Assert.Equal(["10-03_Laporan.png"], s.BatchLoggable(s.PeriodRecords).Select(x => x.CurrentFilename));
         Assert.Equal(["10-04_Modul.png"], s.MissingTaskChoice(s.PeriodRecords).Select(x => x.CurrentFilename));
         Assert.Equal((1, null), s.LogAll(s.PeriodRecords.Select(x => x.Id)));

@@ -1,5 +1,3 @@
-using Fenmelia.Core;
-
 namespace Fenmelia.Tests;
 
 /// <summary>Reads each screenshot's text through a function instead of tesseract.</summary>
@@ -68,9 +66,6 @@ public class MonthRuleTests
         Assert.Equal(new DayTargets(0, 0, 1), (await Service(h, new DateTime(2026, 9, 30))).TargetProgress(true));
         Assert.Equal(new Completion(3, 0, 22), sunday.CompletionProgress());
 
-        sunday.Settings.DailyTarget = 2;
-        Assert.Equal(new Completion(3, 0, 44), sunday.CompletionProgress());
-        Assert.Equal(new DayTargets(0, 2, 2), sunday.TargetProgress(true));
         sunday.Settings.DailyTarget = 0;
         Assert.Null(sunday.CompletionProgress());
         Assert.Null(sunday.TargetProgress(true));

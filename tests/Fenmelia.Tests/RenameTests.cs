@@ -1,17 +1,10 @@
-using Avalonia.Controls;
-using Avalonia.Headless.XUnit;
-using Fenmelia.App;
-using Fenmelia.Core;
-using static Fenmelia.Tests.Harness;
-
 namespace Fenmelia.Tests;
 
 public class RenameTests
 {
     private const string Meeting = "Rapat Koordinasi GTK - Google Meet\nModul pelatihan guru";
 
-    private static void Nav(Harness h, string page) => h.Click(h.Find<Button>().First(b => Label(b).Contains(page)));
-    private static TextBox NameBox(Harness h) => h.Find<TextBox>().First(t => t.Watermark!.StartsWith("Nama aktivitas"));
+    private static TextBox NameBox(Harness h) => h.Find<TextBox>().First();
 
     [AvaloniaFact]
     public async Task Screenshot_text_suggests_names_and_the_applied_rename_is_learned()
@@ -19,13 +12,13 @@ public class RenameTests
         using var h = new Harness();
         string raw = h.Put($"Screenshot {DateTime.Now:yyyy-MM}-02 at 10.00.00.png", Meeting);
         h.Start();
-        Nav(h, "Rename");
+        h.Nav("Rename");
         Assert.Contains("teks screenshot…", h.Text());
         await Until(() => h.Text().Contains("▣ Rapat Koordinasi GTK"));
         Assert.Contains("✦ Menyusun Modul Pelatihan Guru", h.Text());
-        Nav(h, "Pengaturan");
+        h.Nav("Pengaturan");
         h.Find<ComboBox>().Single(c => c.Width == 280).SelectedIndex = 1;
-        Nav(h, "Rename");
+        h.Nav("Rename");
         Assert.Contains("✦ Penyusunan Modul Pelatihan Guru", h.Text());
 
         NameBox(h).Focus();
@@ -35,7 +28,7 @@ public class RenameTests
         h.Click("Koordinasi Rapat GTK");
         Assert.Equal("Koordinasi Rapat GTK", NameBox(h).Text);
         h.Click("▣ Rapat Koordinasi GTK");
-        h.Find<CalendarDatePicker>().Single().SelectedDate = DateTime.Today.AddDays(3 - DateTime.Today.Day);
+        h.Find<CalendarDatePicker>().Single().SelectedDate = Date(3);
         Pump();
         Assert.Contains($"Akan menjadi: {Day(3)}_Rapat Koordinasi GTK.png", h.Text());
 
@@ -61,7 +54,7 @@ public class RenameTests
         h.Put($"{Day(1)}_Rapat Koordinasi.png");
         h.Put("foto.png");
         h.Start();
-        Nav(h, "Rename");
+        h.Nav("Rename");
         Assert.Contains("Isi nama aktivitas.", h.Text());
         Assert.False(h.Button("Terapkan Rename").IsEnabled);
 
@@ -70,8 +63,8 @@ public class RenameTests
         Assert.Contains($"Nama ini sudah dipakai “{Day(1)}_Rapat Koordinasi.png” di bulan yang sama.", h.Text());
         Assert.False(h.Button("Terapkan Rename").IsEnabled);
 
-        Nav(h, "Dashboard");
-        Nav(h, "Rename");
+        h.Nav("Dashboard");
+        h.Nav("Rename");
         h.Click("Batalkan perubahan");
         Assert.Equal("", NameBox(h).Text);
     }
@@ -80,10 +73,10 @@ public class RenameTests
     public async Task A_date_from_the_file_time_is_confirmed_by_the_rename()
     {
         using var h = new Harness();
-        File.SetLastWriteTime(h.Put("foto.png"), DateTime.Today.AddDays(4 - DateTime.Today.Day));
+        File.SetLastWriteTime(h.Put("foto.png"), Date(4));
         h.Start();
-        Assert.Equal(Ui.WarningBrush.ToString(), h.Find<TextBlock>().First(t => t.Text!.StartsWith(Formats.LongDate(DateTime.Today.AddDays(4 - DateTime.Today.Day)))).Foreground!.ToString());
-        Nav(h, "Rename");
+        Assert.Equal(Ui.WarningBrush.ToString(), h.Find<TextBlock>().First(t => t.Text!.StartsWith(Formats.LongDate(Date(4)))).Foreground!.ToString());
+        h.Nav("Rename");
         Assert.Contains("Periksa tanggal, lalu terapkan rename untuk mengonfirmasi.", h.Text());
         NameBox(h).Text = "Menyusun Laporan";
         Pump();

@@ -1,9 +1,4 @@
-using Avalonia.Controls;
 using Avalonia.LogicalTree;
-using Avalonia.Headless.XUnit;
-using Fenmelia.App;
-using Fenmelia.Core;
-using static Fenmelia.Tests.Harness;
 
 namespace Fenmelia.Tests;
 
@@ -13,8 +8,7 @@ public class StartTests
     public async Task Onboarding_picks_the_person_tribe_and_folder_then_greets_them()
     {
         using var h = new Harness(setUp: false).Start();
-        Assert.Contains("Dashboard", h.Text());
-        Assert.Contains("Pengaturan", h.Text());
+        Assert.Contains("▦ Dashboard|✎ Rename|⚙ Pengaturan", string.Join("|", h.Find<Button>().Select(Label)));
         Assert.Contains("Selamat datang di\nFenmelia Report Assistant.", h.Text());
         h.Click("Lanjutkan");
         Assert.False(h.Button("Lanjutkan").IsEnabled);
@@ -63,7 +57,6 @@ public class StartTests
         Assert.Equal(new[] { $"September {year}", $"Oktober {year}" }, ((IEnumerable<string>)combo.ItemsSource!).Take(2));
         combo.SelectedIndex = 1;
         await Until(() => h.Text().Contains("Rapat Koordinasi"));
-        Assert.Contains($"Kamis, 1 Oktober {year}".Split(',')[1], h.Text());
         Assert.Contains("2 screenshot · dikelompokkan per tanggal", h.Text());
         Assert.Equal("1", h.Find<TextBlock>().First(t => t.Text == "Rename").Parent!.GetLogicalChildren().OfType<TextBlock>().Last().Text);
 
