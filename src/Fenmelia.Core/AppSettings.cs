@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Fenmelia.Core;
 
 /// <summary>The user's settings, saved as JSON in the data folder.</summary>
@@ -16,13 +18,13 @@ public sealed class AppSettings
     public string? MasterDirectory { get; set; }
     public int DailyTarget { get; set; } = 1;
     public string SprintStartKey { get; set; } = $"{DateTime.Today.Year}-01";
-    public ReportPeriod SprintStart => ReportPeriod.FromKey(SprintStartKey) ?? new(DateTime.Today.Year, 1);
+    [JsonIgnore] public ReportPeriod SprintStart => ReportPeriod.FromKey(SprintStartKey) ?? new(DateTime.Today.Year, 1);
     public EvidenceLinkMode EvidenceLinkMode { get; set; }
     public NameStyle NameStyle { get; set; }
     public bool MasterSheetGranted { get; set; }
     public string MasterSheetLink { get; set; } = "";
 
-    public bool IsSetUp => ProfileName.Trim().Length > 0 && ProfileTribes.Count > 0 && MasterDirectory != null;
+    [JsonIgnore] public bool IsSetUp => ProfileName.Trim().Length > 0 && ProfileTribes.Count > 0 && MasterDirectory != null;
 
     /// <summary>Copies a person's fields from the expert list into the profile.</summary>
     public void Apply(TaPerson p) =>
