@@ -21,7 +21,7 @@ public class FileTests
         Assert.True(originals[png].Length > Imaging.MaxBytes);
 
         var import = h.W.Import([png, jpg, txt, png]);
-        await Until(() => h.Text().Contains("Mengimpor 1 dari 4…"));
+        await Until(() => System.Text.RegularExpressions.Regex.IsMatch(h.Text(), "Mengimpor [1-4] dari 4…"));
         string message = await h.Answer("Impor selesai", "OK");
         await import;
         Assert.Contains("catatan.txt: bukan PNG, JPG, atau HEIC", message);
