@@ -36,23 +36,28 @@ public static class DriveSetup
                 try { Shell.Open("https://www.google.com/drive/download/"); } catch { }
             }))));
 
+    /// <summary>A link box with its save button and the answer: saved, or why it was refused.</summary>
+    private static Control LinkBox(string? saved, string watermark, string what, Func<string, string?> save)
+    {
+        var box = new TextBox { Text = saved, Watermark = watermark };
+        var message = Ui.Caption(saved == null ? $"Belum ada {what}." : $"✔  {char.ToUpper(what[0])}{what[1..]} tersimpan.");
+        var button = Ui.Button("Simpan link", () =>
+        {
+            string? error = save(box.Text ?? "");
+            message.Text = error ?? $"✔  {char.ToUpper(what[0])}{what[1..]} tersimpan.";
+            message.Foreground = error == null ? Ui.SuccessText : Ui.WarningBrush;
+        }, Ui.ButtonKind.Primary);
+        var row = Ui.SpacedGrid("*,Auto", 10);
+        row.Children.Add(Ui.At(box, 0));
+        row.Children.Add(Ui.At(button, 1));
+        return Ui.Column(8, row, message);
+    }
+
     /// <summary>Paste the month's Drive folder link and pick the local folder Drive for desktop syncs.</summary>
     public static Control LinkStep(MainWindow main, ReportPeriod period, bool onboarding)
     {
         AppService s = main.Service;
         var links = s.DriveLinksFor(period);
-        var box = new TextBox { Text = links.FolderLink, Watermark = "https://drive.google.com/drive/folders/…" };
-        var message = Ui.Caption(links.FolderLink == null ? "Belum ada link folder." : "✔  Link folder tersimpan.");
-        var save = Ui.Button("Simpan link", () =>
-        {
-            string? error = s.SetDriveFolderLink(period, box.Text ?? "");
-            message.Text = error ?? "✔  Link folder tersimpan.";
-            message.Foreground = error == null ? Ui.SuccessText : Ui.WarningBrush;
-        }, Ui.ButtonKind.Primary);
-        var linkRow = Ui.SpacedGrid("*,Auto", 10);
-        linkRow.Children.Add(Ui.At(box, 0));
-        linkRow.Children.Add(Ui.At(save, 1));
-
         var local = Ui.Text(links.LocalFolder ?? "Belum dipilih", 14, wrap: true);
         var pick = Ui.Button("📁  Pilih folder di komputer…", async () =>
         {
@@ -65,7 +70,8 @@ public static class DriveSetup
             Ui.Title($"Link Google Drive {period.Title}.", TitleSize(onboarding)),
             Ui.Text($"Buka folder dengan nama Anda di Drive FENMELIA (bulan {FenmeliaDrive.MonthFolderName(period)}), " +
                     "salin alamatnya dari browser, lalu tempel di sini.", 16, brush: Ui.Secondary, wrap: true),
-            Ui.Card(Ui.Column(10, Ui.Text("Link folder Google Drive", 14, FontWeight.SemiBold), linkRow, message,
+            Ui.Card(Ui.Column(10, Ui.Text("Link folder Google Drive", 14, FontWeight.SemiBold),
+                LinkBox(links.FolderLink, "https://drive.google.com/drive/folders/…", "link folder", link => s.SetDriveFolderLink(period, link)),
                 Ui.Text("Folder yang sama di komputer (Google Drive for desktop)", 14, FontWeight.SemiBold),
                 Ui.Row(12, Ui.Text("📁", 18), local), pick)));
     }
@@ -75,18 +81,6 @@ public static class DriveSetup
     {
         AppService s = main.Service;
         var links = s.DriveLinksFor(period);
-        var box = new TextBox { Text = links.SheetLink, Watermark = "https://docs.google.com/spreadsheets/d/…" };
-        var message = Ui.Caption(links.SheetLink == null ? "Belum ada link Google Sheet." : "✔  Link Google Sheet tersimpan.");
-        var save = Ui.Button("Simpan link", () =>
-        {
-            string? error = s.SetDriveSheetLink(period, box.Text ?? "");
-            message.Text = error ?? "✔  Link Google Sheet tersimpan.";
-            message.Foreground = error == null ? Ui.SuccessText : Ui.WarningBrush;
-        }, Ui.ButtonKind.Primary);
-        var linkRow = Ui.SpacedGrid("*,Auto", 10);
-        linkRow.Children.Add(Ui.At(box, 0));
-        linkRow.Children.Add(Ui.At(save, 1));
-
         var copy = Ui.Button("⧉  Salin Apps Script", async () =>
         {
             if (TopLevel.GetTopLevel(main)?.Clipboard is { } clip)
@@ -100,7 +94,8 @@ public static class DriveSetup
             Ui.Title($"Google Sheet {MonthFolders.MonthNames[period.Month - 1]}.", TitleSize(onboarding)),
             Ui.Text("Tempel link Google Sheet laporan bulan ini, lalu pasang Apps Script sekali agar Sheet terisi dari log.",
                 16, brush: Ui.Secondary, wrap: true),
-            Ui.Card(Ui.Column(10, Ui.Text("Link Google Sheet", 14, FontWeight.SemiBold), linkRow, message)),
+            Ui.Card(Ui.Column(10, Ui.Text("Link Google Sheet", 14, FontWeight.SemiBold),
+                LinkBox(links.SheetLink, "https://docs.google.com/spreadsheets/d/…", "link Google Sheet", link => s.SetDriveSheetLink(period, link)))),
             Ui.Card(Ui.Column(10,
                 Step(1, "Klik Salin Apps Script di bawah."),
                 Step(2, "Di Google Sheet laporan: Ekstensi › Apps Script. Hapus isinya, tempel, lalu simpan."),
