@@ -131,16 +131,15 @@ public sealed partial class AppService
         foreach (string path in files)
         {
             var info = new FileInfo(path);
-            string stamp = $"{info.Length}:{info.LastWriteTimeUtc.Ticks}";
             var r = byPath[path];
-            string hash = r?.FileStamp == stamp ? r.ContentHash : Hash(path);
+            string hash = Hash(path);
             if (r == null)
             {
                 r = old.FirstOrDefault(o => !found.Contains(o) && o.ContentHash == hash) ?? new ActivityRecord { PeriodKey = key };
                 found.Add(r);
                 if (!data.Records.Contains(r)) data.Records.Add(r);
             }
-            (r.CurrentFilePath, r.ContentHash, r.FileStamp) = (path, hash, stamp);
+            (r.CurrentFilePath, r.ContentHash) = (path, hash);
             r.ReadName(Period.Year, info.LastWriteTime);
         }
         var gone = old.Where(r => !found.Contains(r)).ToList();

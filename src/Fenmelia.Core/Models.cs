@@ -99,8 +99,6 @@ public sealed class ActivityRecord
     public string CurrentFilePath { get; set; } = "";
     [JsonIgnore] public string CurrentFilename => Path.GetFileName(CurrentFilePath);
     public string ContentHash { get; set; } = "";
-    /// <summary>Length and last-write time the hash was taken at.</summary>
-    public string FileStamp { get; set; } = "";
     public DateTime? ActivityDate { get; set; }
     public bool DateNeedsConfirmation { get; set; }
     public string DisplayTitle { get; set; } = "";

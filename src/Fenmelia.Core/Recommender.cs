@@ -22,15 +22,9 @@ public static class Recommender
     private static readonly Regex Meeting = new(@"^(.+?)\s*[-–—|]\s*(Google Meet|Microsoft Teams|Zoom( Meeting| Workplace)?|Meet)\s*$",
         RegexOptions.IgnoreCase);
 
-    public static readonly List<KamusEntry> Kamus = Embedded();
-
-    private static List<KamusEntry> Embedded()
-    {
-        using var stream = typeof(Recommender).Assembly.GetManifestResourceStream("Fenmelia.Core.Data.Kamus.tsv")!;
-        return new StreamReader(stream).ReadToEnd().Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t'))
-            .Where(c => c.Length >= 4)
-            .Select(c => new KamusEntry(c[0], c[1].Split(',').Select(TextNormalizer.Fold).ToArray(), c[2], c[3])).ToList();
-    }
+    public static readonly List<KamusEntry> Kamus = Csv.Embedded("Kamus.tsv").Split('\n').Skip(1)
+        .Select(l => l.TrimEnd('\r').Split('\t')).Where(c => c.Length >= 4)
+        .Select(c => new KamusEntry(c[0], c[1].Split(',').Select(TextNormalizer.Fold).ToArray(), c[2], c[3])).ToList();
 
     /// <summary>Titles of meeting windows in the text ("Rapat Koordinasi GTK - Google Meet"), without the app's name.</summary>
     public static IEnumerable<string> MeetingTitles(string text) =>
