@@ -332,6 +332,7 @@ public sealed class MainWindow : Window
         catch (Exception ex)
         {
             ImportStatus = null;
+            page?.Refresh();
             await Dialogs.Message(this, "Impor gagal", ex.Message);
         }
     }

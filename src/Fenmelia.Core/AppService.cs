@@ -142,7 +142,7 @@ public sealed partial class AppService
             (r.CurrentFilePath, r.ContentHash) = (path, hash);
             r.ReadName(Period.Year, info.LastWriteTime);
         }
-        var gone = old.Where(r => !found.Contains(r)).ToList();
+        var gone = old.Where(r => !found.Contains(r) && System.IO.Directory.Exists(Settings.MasterDirectory)).ToList();
         data.Records.RemoveAll(gone.Contains);
         SaveRecords();
         if (gone.Any(r => r.IsLocallyLogged)) LogChanged(Period);
@@ -410,7 +410,7 @@ public sealed partial class AppService
         SaveRecords();
         string? error = null;
         foreach (string key in ready.Select(r => r.PeriodKey).Distinct())
-            error ??= LogChanged(ReportPeriod.FromKey(key)!);
+            error = LogChanged(ReportPeriod.FromKey(key)!) ?? error;
         return (ready.Count, error);
     }
 

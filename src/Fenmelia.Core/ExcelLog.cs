@@ -11,7 +11,7 @@ public static class ExcelLog
     public static List<string[]> Rows(IEnumerable<ActivityRecord> logged, ReportPeriod sprintStart) =>
         logged.Select((r, i) => new[]
         {
-            (i + 1).ToString(), r.ActivityDate?.ToString("dd/MM/yyyy") ?? "", r.ActivityDate is { } d ? LogSprint.Label(d, sprintStart) : "",
+            (i + 1).ToString(), r.ActivityDate?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture) ?? "", r.ActivityDate is { } d ? LogSprint.Label(d, sprintStart) : "",
             r.Task?.Initiative ?? "", r.Task?.Epic ?? "", r.Task?.Task ?? "", r.DisplayTitle, r.CurrentFilename
         }).ToList();
 

@@ -36,6 +36,11 @@ public class FileTests
 
         await h.W.Import([h.Put("Catatan.png", folder: source)]);
         Assert.Contains("Screenshot diimpor ke folder bulan.", h.Text());
+        await Until(() => !h.S.PeriodRecords.Any(h.S.NeedsOcr));
+        import = h.W.Import([Path.Combine(source, "hilang.png")]);
+        await h.Answer("Impor gagal", "OK");
+        await import;
+        Assert.DoesNotContain("Mengimpor", h.Text());
     }
 
     [AvaloniaFact]

@@ -165,6 +165,17 @@ public class LogTests
         Assert.Equal((1, null), s.LogAll(s.PeriodRecords.Select(x => x.Id)));
         Assert.Empty(s.BatchLoggable(s.PeriodRecords));
         Assert.Equal("Pilih task di dropdown terlebih dahulu.", s.LogChosenTask(r["10-04_Modul.png"].Id));
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
+        Assert.Equal("03/10/2026", s.SheetRows(s.Period)[1][1]);
+
+        string september = Path.Combine(h.Master, "09.September");
+        Directory.CreateDirectory(Path.Combine(september, "Log Aktivitas Harian Ayu Lestari September 2026.xlsx"));
+        h.Put("09-01_Rapat.png", folder: september);
+        await s.SelectPeriodAsync(new ReportPeriod(2026, 9));
+        s.SelectTask(s.PeriodRecords[0], s.Catalog.Tasks[0]);
+        s.SelectTask(r["10-04_Modul.png"], s.Catalog.Tasks[0]);
+        Assert.StartsWith("File log gagal", s.LogAll([s.PeriodRecords[0].Id, r["10-04_Modul.png"].Id]).Error);
+        Assert.Equal("Modul", new XLWorkbook(Path.Combine(MonthRuleTests.October(h), "Log Aktivitas Harian Ayu Lestari Oktober 2026.xlsx")).Worksheet(1).Cell(11, 7).GetString());
     }
 
     [Fact]

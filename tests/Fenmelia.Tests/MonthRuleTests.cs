@@ -78,12 +78,16 @@ public class MonthRuleTests
         string master = Path.Combine(h.Root, "2025");
         foreach (var folder in new[] { "09.September", "10.Oktober", "Arsip", "13.Salah" })
             Directory.CreateDirectory(Path.Combine(master, folder));
+        h.Put("10-01_Rapat.png", folder: Path.Combine(master, "10.Oktober"));
         var s = await Service(h, new DateTime(2026, 12, 10));
         await s.SetMasterDirectoryAsync(master);
         Assert.Equal(["2025-09", "2025-10", "2026-10"], s.AvailablePeriods.Select(p => p.Key));
+        s.SelectTask(s.PeriodRecords[0], s.Catalog.Tasks[0]);
 
         Directory.Move(master, Path.Combine(h.Root, "Compliance"));
+        await s.RescanAsync();
         await s.SetMasterDirectoryAsync(Path.Combine(h.Root, "Compliance"));
         Assert.Equal(["2026-09", "2026-10"], s.AvailablePeriods.Select(p => p.Key));
+        Assert.NotNull(s.PeriodRecords.Single().Task);
     }
 }

@@ -1,3 +1,5 @@
+using Avalonia.Input;
+
 namespace Fenmelia.Tests;
 
 public class RenameTests
@@ -62,6 +64,9 @@ public class RenameTests
         Pump();
         Assert.Contains($"Nama ini sudah dipakai “{Day(1)}_Rapat Koordinasi.png” di bulan yang sama.", h.Text());
         Assert.False(h.Button("Terapkan Rename").IsEnabled);
+        NameBox(h).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Pump();
+        Assert.Empty(h.W.OwnedWindows);
 
         h.Nav("Dashboard");
         h.Nav("Rename");

@@ -54,7 +54,7 @@ public sealed class RenameEditor : Border
         grid.Children.Add(Ui.At(body, 1));
         Child = grid;
         name.TextChanged += (_, _) => { if (name.Text == S.Draft(r).Title) return; S.SetDraft(r, name.Text ?? "", null, null); UpdateTyping(); UpdatePlanned(); };
-        name.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; _ = Apply(); } };
+        name.KeyDown += (_, e) => { if (e.Key == Key.Enter && apply.IsEnabled) { e.Handled = true; _ = Apply(); } };
         UpdatePlanned();
     }
 
