@@ -160,7 +160,7 @@ public sealed class SettingsPage : Page
                 Ui.Row(10, Ui.Text("Sprint 1 dimulai", 14), months, year),
                 Ui.Caption($"Tanggal 1–15 = sprint ganjil, 16–akhir bulan = sprint genap. Bulan ini: {sprintPair}.", true),
                 Ui.Text("Master task", 14, FontWeight.SemiBold),
-                Ui.Caption($"{S.Catalog.Tasks.Count} task" + (S.Catalog.UpdatedAt is { } uGw ? " · diperbarui " + Formats.LongDate(uGw) : "") + " · diatur di kartu Akun Google", true)), padding: 20, radius: 14);
+                Ui.Caption($"{S.Catalog.Tasks.Count} task" + (S.Catalog.UpdatedAt is { } updated ? " · diperbarui " + Formats.LongDate(updated) : "") + " · diatur di kartu Akun Google", true)), padding: 20, radius: 14);
         }
         return Ui.Card(Ui.Column(12,
             Ui.Text("Laporan — Log Excel", 18, FontWeight.SemiBold),
