@@ -11,7 +11,7 @@ using System;
 namespace Fenmelia.App;
 
 /// <summary>
-/// Screen 1: dashboard — month bar, stat cards, drop zone, evidence feed.
+/// Dashboard — month bar, stat cards, drop zone, evidence feed.
 /// </summary>
 public sealed class DashboardPage : Page
 {
