@@ -453,7 +453,7 @@ public sealed class DashboardPage : Page
         };
         cell.Click += (_, _) =>
         {
-            dayFilter = selected ? (DateTime?)null : day.Date;
+            dayFilter = selected ? null : day.Date;
             Render();
         };
         return cell;

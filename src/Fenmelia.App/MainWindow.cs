@@ -176,8 +176,7 @@ public sealed class MainWindow : Window
                 BorderThickness = new Avalonia.Thickness(0),
                 Background = selected ? Ui.AccentBrush : Brushes.Transparent,
             };
-            var kind = item.Kind;
-            button.Click += (_, _) => Navigate(kind);
+            button.Click += (_, _) => Navigate(item.Kind);
             column.Children.Add(button);
         }
 

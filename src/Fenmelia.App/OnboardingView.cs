@@ -101,7 +101,7 @@ public sealed class OnboardingView : Border
     {
         TaDirectory dir = main.Service.Directory;
         AutoCompleteBox box = new() { Text = name, Watermark = "Nama lengkap", FontSize = 18, FilterMode = AutoCompleteFilterMode.None, MinimumPrefixLength = 2, ItemsSource = dir.People.Select(p => p.Name).ToList(), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
-        box.AsyncPopulator = (q, t) => Task.FromResult<IEnumerable<object>>(dir.Suggestions(q ?? "", 6).Select(p => (object)p.Name).ToList());
+        box.AsyncPopulator = (q, t) => Task.FromResult<IEnumerable<object>>(dir.Suggestions(q ?? "", 6).Select(p => p.Name).ToList());
         TextBlock match = Ui.Text("", 14, FontWeight.Normal, Ui.SuccessText, true);
 
         void Update()

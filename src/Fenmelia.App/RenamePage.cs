@@ -71,8 +71,7 @@ public sealed class RenamePage : Page
             list.Children.Add(editor);
         }
 
-        var scroller = new ScrollViewer { Content = list };
-        Content = scroller;
+        Content = new ScrollViewer { Content = list };
         if (focused is not null)
             Avalonia.Threading.Dispatcher.UIThread.Post(() => focused.BringIntoView(),
                 Avalonia.Threading.DispatcherPriority.Background);

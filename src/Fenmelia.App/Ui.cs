@@ -30,7 +30,7 @@ public static class Ui
     public static IBrush WarningBrush => Brush(Warning);
     public static IBrush Secondary => Brush(IsDark ? Colors.White : Colors.Black, IsDark ? 0.62 : 0.58);
     public static IBrush Primary => Brush(IsDark ? Colors.White : Color.Parse("#1B1B1B"));
-    public static IBrush CardFill => Brush(IsDark ? Colors.White : Colors.White, IsDark ? 0.06 : 0.78);
+    public static IBrush CardFill => Brush(Colors.White, IsDark ? 0.06 : 0.78);
     public static IBrush CardBorder => Brush(IsDark ? Colors.White : Colors.Black, IsDark ? 0.10 : 0.07);
     public static IBrush SentText => Brush(IsDark ? Colors.White : Success);
     public static IBrush LoggedFill => Brush(IsDark ? Color.Parse("#7FE08A") : Color.Parse("#D3FFBD"), IsDark ? 0.20 : 0.7);
@@ -159,8 +159,7 @@ public static class Ui
     /// </summary>
     public static Control Thumbnail(string path, string cacheKey, double width, double height)
     {
-        string key = cacheKey;
-        if (!thumbs.TryGetValue(key, out Bitmap? image))
+        if (!thumbs.TryGetValue(cacheKey, out Bitmap? image))
         {
             try
             {
@@ -168,7 +167,7 @@ public static class Ui
                 image = Bitmap.DecodeToWidth(stream, 720);
             }
             catch { image = null; }
-            thumbs[key] = image;
+            thumbs[cacheKey] = image;
         }
         Border frame = new()
         {
