@@ -14,6 +14,7 @@ public sealed class OnboardingView : Border
     private string name;
     private readonly List<string> tribes;
     private string? folder;
+    private Button? next;
 
     public OnboardingView(MainWindow main, Action done)
     {
@@ -79,7 +80,7 @@ public sealed class OnboardingView : Border
             skip.Margin = new Avalonia.Thickness(0, 0, 10, 0);
             actions.Children.Add(skip.At(1));
         }
-        Button next = Ui.Button(step == Steps.Length - 1 ? "Mulai" : "Lanjutkan", () => Next(), Ui.ButtonKind.Primary, enabled: CanContinue);
+        next = Ui.Button(step == Steps.Length - 1 ? "Mulai" : "Lanjutkan", () => Next(), Ui.ButtonKind.Primary, enabled: CanContinue);
         next.IsDefault = true;
         actions.Children.Add(next.At(2));
 
@@ -112,7 +113,7 @@ public sealed class OnboardingView : Border
             match.Foreground = p is null ? Ui.Secondary : Ui.SuccessText;
         }
 
-        box.TextChanged += (_, _) => { bool was = CanContinue; Update(); if (was != CanContinue) Render(); };
+        box.TextChanged += (_, _) => { Update(); next!.IsEnabled = CanContinue; };
         Update();
 
         WrapPanel tribeRow = new();

@@ -63,6 +63,7 @@ public sealed class SettingsPage : Page
         var personNames = new List<string>();
         // Nama yang sudah tersimpan tetapi tidak ada di daftar tetap tampil agar tidak hilang dari pilihan.
         if (current == null) personNames.Add(string.IsNullOrWhiteSpace(St.ProfileName) ? "Pilih nama…" : St.ProfileName + " (tidak ada di daftar)");
+        else if (current.Squad != St.ProfileSquad) personNames.Add(current.Name);
         personNames.AddRange(people.Select(p => p.Name));
         var person = new ComboBox { ItemsSource = personNames, SelectedIndex = current == null ? 0 : personNames.IndexOf(current.Name), HorizontalAlignment = HorizontalAlignment.Left };
         person.SelectionChanged += (_, _) =>
