@@ -103,7 +103,12 @@ public sealed class GoogleAccount
         using var response = await Http.SendAsync(request);
         string body = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"Google menjawab {(int)response.StatusCode}: {(JsonNode.Parse(body) is { } j ? (string?)j["error"]?["message"] : body)}");
+        {
+            string? detail = body;
+            try { if (JsonNode.Parse(body) is { } j) detail = (string?)j["error"]?["message"]; }
+            catch (JsonException) { } // not JSON (a gateway's error page, say): the body as it is
+            throw new HttpRequestException($"Google menjawab {(int)response.StatusCode}: {detail}", null, response.StatusCode);
+        }
         return body.Length == 0 ? null : JsonNode.Parse(body);
     }
 
